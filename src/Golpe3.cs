@@ -87,8 +87,8 @@ namespace CeifadoraObsidiana
                     {
                         // The fps number is the token before 'fps,'. For '30 fps,' Fps becomes 30.
                         if (t[i + 1] == "fps,") float.TryParse(t[i], NumberStyles.Float, ci, out Fps);
-                        if (t[i] == "acerto") float.TryParse(t[i + 1], NumberStyles.Float, ci, out Acerto);
-                        if (t[i] == "perna") float.TryParse(t[i + 1], NumberStyles.Float, ci, out Perna);
+                        if (t[i] == "acerto") float.TryParse(t[i + 1].TrimEnd(','), NumberStyles.Float, ci, out Acerto);
+                        if (t[i] == "perna") float.TryParse(t[i + 1].TrimEnd(','), NumberStyles.Float, ci, out Perna);
                     }
                 }
                 else if (!ln.StartsWith("#") && ln.Trim().Length > 0)

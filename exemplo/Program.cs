@@ -40,7 +40,7 @@ static class Exemplo
         Mundo.Criar();
         _jogador = Mundo.CriarJogador("Jogador", Vector3.zero, true);
         _jogador.EquipItem(Mundo.Item(Item, 0));
-        foreach (var (nome, pos) in new[] { ("inimigo_frente", new Vector3(0f, 0f, 2f)), ("inimigo_atras", new Vector3(0f, 0f, -2f)), ("inimigo_lado", new Vector3(2.2f, 0f, 0.6f)) })
+        foreach (var (nome, pos) in new[] { ("inimigo_frente", new Vector3(0f, 0f, 2f)), ("inimigo_atras", new Vector3(0f, 0f, -0.8f)), ("inimigo_lado", new Vector3(2.2f, 0f, 0.6f)) })
         {
             var c = Mundo.CriarInimigo(nome, pos);
             c.m_onDamaged += h => Dizer($"acerto: {c.m_name} dano {F(h.m_damage)} empurrao {F(h.m_pushForce)} (vida {F(c.m_health)})");

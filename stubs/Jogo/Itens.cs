@@ -37,18 +37,20 @@ public class VisEquipment : MonoBehaviour
     public Transform m_backTool;
     public GameObject m_rightItemInstance, m_backItemInstance;
     string m_mao = "", m_costas = "";
+    int m_varMao, m_varCostas;
 
-    public void SetRightItem(string nome)
+    /// <summary>Um item ou variante nova troca a instancia; o estilo dela e com o proprio item.</summary>
+    public void SetRightItem(string nome, int variante)
     {
-        if (nome == m_mao) return;
-        m_mao = nome;
+        if (nome == m_mao && variante == m_varMao) return;
+        m_mao = nome; m_varMao = variante;
         m_rightItemInstance = Trocar(m_rightItemInstance, nome, "attach", m_rightHand);
     }
 
-    public void SetBackItem(string nome)
+    public void SetBackItem(string nome, int variante)
     {
-        if (nome == m_costas) return;
-        m_costas = nome;
+        if (nome == m_costas && variante == m_varCostas) return;
+        m_costas = nome; m_varCostas = variante;
         m_backItemInstance = Trocar(m_backItemInstance, nome, "attach_back", m_backTool);
     }
 

@@ -139,8 +139,8 @@ public class Humanoid : Character
     public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
         if (visEq == null) return;
-        visEq.SetRightItem(m_rightItem?.m_dropPrefab?.name ?? "");
-        visEq.SetBackItem(m_hiddenRightItem?.m_dropPrefab?.name ?? "");
+        visEq.SetRightItem(m_rightItem?.m_dropPrefab?.name ?? "", m_rightItem?.m_variant ?? 0);
+        visEq.SetBackItem(m_hiddenRightItem?.m_dropPrefab?.name ?? "", m_hiddenRightItem?.m_variant ?? 0);
     }
 
     /// <summary>

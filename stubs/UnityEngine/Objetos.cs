@@ -200,14 +200,14 @@ namespace UnityEngine
         {
             for (; t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(Campos | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField)) || t.Assembly == typeof(Object).Assembly))
+                    if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))))
                         yield return f;
         }
 
         internal static void CopiarCampos(object de, object para, Dictionary<object, object> mapa)
         {
             foreach (var f in Serializados(de.GetType()))
-                if (f.Name != "<gameObject>k__BackingField") f.SetValue(para, Copiar(f.GetValue(de), mapa));
+                f.SetValue(para, Copiar(f.GetValue(de), mapa));
         }
 
         static object Copiar(object v, Dictionary<object, object> mapa)
@@ -230,7 +230,8 @@ namespace UnityEngine
             if (!v.GetType().IsSerializable) return v;
             var c = RuntimeHelpers.GetUninitializedObject(v.GetType());
             mapa[v] = c;
-            foreach (var f in v.GetType().GetFields(Campos)) f.SetValue(c, Copiar(f.GetValue(v), mapa));
+            foreach (var f in v.GetType().GetFields(Campos))
+                if (!f.IsNotSerialized) f.SetValue(c, Copiar(f.GetValue(v), mapa));
             return c;
         }
     }
@@ -251,7 +252,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool _habilitado = true;
+        [SerializeField] bool _habilitado = true;
         public bool enabled
         {
             get => _habilitado;

@@ -11,7 +11,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
 
     public enum HumanBodyBones
     {
@@ -165,8 +165,6 @@ namespace UnityEngine
         public void SetInteger(int h, int v) => _ints[h] = v;
         public bool GetBool(int h) => _bools.TryGetValue(h, out var v) && v;
         public void SetBool(int h, bool v) => _bools[h] = v;
-        public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
-        public float GetFloat(string n) => GetFloat(StringToHash(n));
 
         /// <summary>Toca o estado do gatilho desde o inicio (o clipe passa pelo override).</summary>
         public void SetTrigger(string gatilho)
@@ -298,6 +296,5 @@ namespace UnityEngine
         }
 
         public T[] LoadAllAssets<T>() where T : Object => _itens.OfType<T>().ToArray();
-        public void Unload(bool tudo) { if (tudo) _itens.Clear(); }
     }
 }

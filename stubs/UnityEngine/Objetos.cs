@@ -23,9 +23,7 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; internal set; } = 1f / 60f;
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Physics
@@ -69,7 +67,6 @@ namespace UnityEngine
             else if (o is GameObject go) go.Destruir();
             else o._destruido = true;
         }
-        public static void DestroyImmediate(Object o) => Destroy(o);
     }
 
     public sealed class GameObject : Object
@@ -78,7 +75,6 @@ namespace UnityEngine
         internal readonly List<Component> _comps = new List<Component>();
         bool _ativo = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string nome)
@@ -174,7 +170,7 @@ namespace UnityEngine
 
         static GameObject CriarCopia(GameObject g, Dictionary<object, object> mapa)
         {
-            var n = new GameObject(g.name) { layer = g.layer, tag = g.tag, _ativo = g._ativo };
+            var n = new GameObject(g.name) { layer = g.layer, _ativo = g._ativo };
             mapa[g] = n;
             mapa[g.transform] = n.transform;
             var t = n.transform;
@@ -242,7 +238,6 @@ namespace UnityEngine
         /// <summary>O nome do componente e o do seu GameObject.</summary>
         public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool inativos = false) => gameObject.GetComponentInChildren<T>(inativos);
         public T[] GetComponentsInChildren<T>(bool inativos = false) => gameObject.GetComponentsInChildren<T>(inativos);
@@ -372,7 +367,7 @@ namespace UnityEngine
         public static void Quadro(float dt)
         {
             Time.deltaTime = dt; Time.fixedDeltaTime = dt;
-            Time.time += dt; Time.unscaledTime += dt; Time.frameCount++;
+            Time.unscaledTime += dt;
             Etapa("FixedUpdate");
             Etapa("Update");
             Animar?.Invoke(dt);

@@ -93,7 +93,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -213,15 +212,7 @@ namespace UnityEngine
         Color32[] _px;
         public int width { get; private set; }
         public int height { get; private set; }
-        public bool linear { get; }
-        public bool mipmaps { get; }
-
-        public Texture2D(int largura, int altura) : this(largura, altura, TextureFormat.RGBA32, true) { }
-        public Texture2D(int largura, int altura, TextureFormat formato, bool mipmaps, bool linear = false)
-        {
-            this.mipmaps = mipmaps; this.linear = linear;
-            Reinitialize(largura, altura);
-        }
+        public Texture2D(int largura, int altura, TextureFormat formato, bool mipmaps, bool linear = false) => Reinitialize(largura, altura);
         public bool Reinitialize(int largura, int altura)
         {
             width = largura; height = altura; _px = new Color32[largura * altura];

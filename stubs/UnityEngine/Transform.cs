@@ -15,11 +15,6 @@ namespace UnityEngine
 
         public Quaternion localRotation { get => _rotLocal; set => _rotLocal = value.normalized; }
         public Transform parent { get => _pai; set => SetParent(value, true); }
-        public Transform root => _pai == null ? this : _pai.root;
-        public int childCount => Filhos.Count;
-        public Transform GetChild(int i) => Filhos[i];
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool manterPoseDoMundo)
         {
             Vector3 pos = position, esc = lossyScale; Quaternion rot = rotation;
@@ -78,8 +73,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
     }
 }

@@ -15,6 +15,7 @@ static class Exemplo
     const string Item = "CeifadoraObsidiana";
     const float Dt = 1f / 60f;
     static int _quadro;
+    static bool _pose;
     static Player _jogador;
     static ItemStand _suporte;
     static readonly Dictionary<string, string> _visto = new Dictionary<string, string>();
@@ -46,6 +47,12 @@ static class Exemplo
             c.m_onDamaged += h => Dizer($"acerto: {c.m_name} dano {F(h.m_damage)} empurrao {F(h.m_pushForce)} (vida {F(c.m_health)})");
         }
         _suporte = Mundo.CriarSuporte(new Vector3(3f, 0f, 3f));
+        // O que o jogo mostra e lido quando o quadro e desenhado.
+        Motor.Desenhar += () =>
+        {
+            Observar();
+            if (_pose) { _pose = false; Pose(); }
+        };
         Quadros(2);
 
         for (int i = 0; i < args.Length; i++)
@@ -56,18 +63,18 @@ static class Exemplo
             {
                 case "golpe": Apertar(false); break;
                 case "especial": Apertar(true); break;
-                case "esperar": Quadros(int.Parse(Arg())); Pose(); break;
-                case "andar": _jogador.m_moveDir = _jogador.transform.forward * 2f; Quadros(30); Pose(); break;
-                case "parar": _jogador.m_moveDir = Vector3.zero; Quadros(30); Pose(); break;
+                case "esperar": Quadros(int.Parse(Arg()), true); break;
+                case "andar": _jogador.m_moveDir = _jogador.transform.forward * 2f; Quadros(30, true); break;
+                case "parar": _jogador.m_moveDir = Vector3.zero; Quadros(30, true); break;
                 case "virar": _jogador.transform.rotation = Quaternion.AngleAxis(float.Parse(Arg(), CultureInfo.InvariantCulture), Vector3.up) * _jogador.transform.rotation; Quadros(1); break;
-                case "saltar": _jogador.transform.position += _jogador.transform.forward * 5f; Quadros(1); Pose(); break;
-                case "guardar": _jogador.HideHandItems(); Quadros(40); Pose(); break;
-                case "sacar": _jogador.ShowHandItems(); Quadros(2); Pose(); break;
+                case "saltar": _jogador.transform.position += _jogador.transform.forward * 5f; Quadros(1, true); break;
+                case "guardar": _jogador.HideHandItems(); Quadros(40, true); break;
+                case "sacar": _jogador.ShowHandItems(); Quadros(2, true); break;
                 case "estilo": _jogador.EquipItem(Mundo.Item(Item, int.Parse(Arg()))); Quadros(2); break;
                 case "suporte":
                     var arma = _jogador.GetCurrentWeapon();
                     if (arma != null) _suporte.SetVisualItem(arma.m_dropPrefab.name, arma.m_variant);
-                    Quadros(2); Pose(); break;
+                    Quadros(2, true); break;
                 case "outro":
                     // Outro jogador: o ZDO dele chega pela rede (aqui, o mesmo do jogador local).
                     var outro = Mundo.CriarJogador("Outro", new Vector3(-3f, 0f, 0f), false);
@@ -114,13 +121,14 @@ static class Exemplo
         Dizer($"config salva: [{secao}] {chave} = {valor}");
     }
 
-    static void Quadros(int n)
+    /// <summary>N quadros; com pose, a do ultimo e impressa.</summary>
+    static void Quadros(int n, bool pose = false)
     {
         for (int k = 0; k < n; k++)
         {
             _quadro++;
+            _pose = pose && k == n - 1;
             Motor.Quadro(Dt);
-            Observar();
         }
     }
 

@@ -283,7 +283,7 @@ namespace UnityEngine
 
     /// <summary>
     /// O laco de quadros: o hospedeiro chama Quadro(dt). Ordem: FixedUpdate, Update, o passo dos
-    /// Animators (eventos e movimento da raiz), LateUpdate e as rotinas em WaitForEndOfFrame; em
+    /// Animators (eventos e movimento da raiz), LateUpdate, Desenhar e as rotinas em WaitForEndOfFrame; em
     /// cada etapa os scripts seguem o DefaultExecutionOrder.
     /// </summary>
     public static class Motor
@@ -293,6 +293,8 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> _metodos = new Dictionary<(Type, string), MethodInfo>();
         /// <summary>Passo dos Animators, entre Update e LateUpdate.</summary>
         internal static event Action<float> Animar;
+        /// <summary>Onde o motor desenharia: depois dos LateUpdate, antes das rotinas do fim do quadro.</summary>
+        public static event Action Desenhar;
 
         static MethodInfo Metodo(Type t, string nome)
         {
@@ -372,6 +374,7 @@ namespace UnityEngine
             Etapa("Update");
             Animar?.Invoke(dt);
             Etapa("LateUpdate");
+            Desenhar?.Invoke();
             var fim = _fimDoQuadro.ToList();
             _fimDoQuadro.Clear();
             foreach (var c in fim)

@@ -65,9 +65,12 @@ namespace CeifadoraObsidiana.Testes
 
                 // a lamina segue a trilha do golpe 3
                 Partida.Quadros(30);
-                float u = _p.Anim.GetCurrentAnimatorStateInfo(0).normalizedTime;
-                Golpe3.Amostra(u, out _, out var haste, out _);
-                Assert.True(Vector3.Angle(_p.Mao.up, _p.Jogador.transform.rotation * haste) < 20f);
+                float angulo = Partida.NoDesenho(() =>
+                {
+                    Golpe3.Amostra(_p.Anim.GetCurrentAnimatorStateInfo(0).normalizedTime, out _, out var haste, out _);
+                    return Vector3.Angle(_p.Mao.up, _p.Jogador.transform.rotation * haste);
+                });
+                Assert.True(angulo < 2f, "angulo " + angulo);
 
                 Ate(() => _p.Atras.m_health < 100f);
                 Assert.Equal(100f - 40f * 1.6f, _p.Atras.m_health, 3);
@@ -78,6 +81,27 @@ namespace CeifadoraObsidiana.Testes
                 Assert.InRange(_p.Jogador.transform.position.z - pos.z, -0.05f, 0.05f);   // AvancoGolpe3Proprio = 0: sem avanco
             }
             finally { Golpes.CfgVelGolpe3.Value = 1f; Golpes.CfgEscalaAvancoGolpe3.Value = 1f; _p.Reiniciar(); }
+        }
+
+        [Fact]
+        public void CeifadaGuiaALaminaPeloTrilhoDaCeifa()
+        {
+            _p.Reiniciar();
+            Golpes.CfgEstilo.Value = "ceifada";
+            try
+            {
+                Partida.Quadros(2);   // fora do ataque, o controller do jogo volta (a ceifada usa o clipe do machado)
+                _p.Atacar(); _p.Atacar(); _p.Atacar();
+                Partida.Quadros(40);
+                Assert.Equal("BattleAxe_Combo3", _p.Clipe);
+                float angulo = Partida.NoDesenho(() =>
+                {
+                    Ceifa.Amostra(_p.Anim.GetCurrentAnimatorStateInfo(0).normalizedTime, out _, out var corda);
+                    return Vector3.Angle(_p.Mao.up, _p.Jogador.transform.TransformDirection(corda));
+                });
+                Assert.True(angulo < 2f, "angulo " + angulo);
+            }
+            finally { Golpes.CfgEstilo.Value = "proprio"; _p.Reiniciar(); }
         }
 
         [Fact]

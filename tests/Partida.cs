@@ -43,6 +43,17 @@ namespace CeifadoraObsidiana.Testes
             for (int i = 0; i < n; i++) Motor.Quadro(1f / 60f);
         }
 
+        /// <summary>Um quadro; f le o que o jogo mostra, quando o quadro e desenhado.</summary>
+        public static T NoDesenho<T>(Func<T> f)
+        {
+            T r = default;
+            Action ler = () => r = f();
+            Motor.Desenhar += ler;
+            Quadros(1);
+            Motor.Desenhar -= ler;
+            return r;
+        }
+
         public Animator Anim => Jogador.GetComponentInChildren<Animator>();
         public string Clipe => Anim.GetCurrentAnimatorClipInfo(0)[0].clip.name;
         public Transform Mao => Modelo(Jogador.GetComponent<VisEquipment>().m_rightItemInstance);

@@ -313,7 +313,13 @@ namespace UnityEngine
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
 
-        static int Ordem(MonoBehaviour m) => m.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> _ordens = new Dictionary<Type, int>();
+        static int Ordem(MonoBehaviour m)
+        {
+            if (!_ordens.TryGetValue(m.GetType(), out var o))
+                _ordens[m.GetType()] = o = m.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
 
         internal static void Acordar(Component c)
         {

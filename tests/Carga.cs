@@ -16,8 +16,8 @@ namespace CeifadoraObsidiana.Testes
         public void CarregaConfiguracaoRemendosItemEstilosEPacote()
         {
             string cfg = File.ReadAllText(_p.Cfg);
-            foreach (var s in new[] { "[Combo4]", "[Encaixe]", "[Golpe3]", "[Golpes]", "[Visual]", "UmAcertoPorGolpe = true", "PenasMola = 100",
-                         "Comprimento = 2", "EstiloDoUltimoGolpe4 = proprio", "Ativar = false", "Clipe = Ceifadora_Golpe3", "Acerto = 0", "DuasMaos = false" })
+            foreach (var s in new[] { "[Encaixe]", "[Golpes]", "[Visual]", "UmAcertoPorGolpe = true", "PenasMola = 100", "Comprimento = 2",
+                         "EstiloDoUltimoGolpe4 = proprio", "EspecialEm3Partes = false", "VelocidadeMixamo = 0.92", "Acerto = 0", "DuasMaos = false" })
                 Assert.Contains(s, cfg);
 
             var patch = Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), "Update"));

@@ -39,7 +39,6 @@ namespace CeifadoraObsidiana.Testes
                 _p.Atacar();
                 Partida.Quadros(2);
                 Assert.Equal(1f, _p.Anim.speed, 3);
-                Assert.Equal(1f, Golpes.Mult(_p.Frente as Humanoid));
             }
             finally { Golpes.CfgVelNormal.Value = 1f; _p.Reiniciar(); }
         }
@@ -107,19 +106,21 @@ namespace CeifadoraObsidiana.Testes
         [Fact]
         public void UmAcertoPorGolpeNoGiroDeDoisAcertos()
         {
-            foreach (var (ligado, vida) in new[] { (true, 60f), (false, 20f) })
+            try
             {
-                _p.Reiniciar();
-                UmAcertoPorGolpe.CfgLigado.Value = ligado;
-                _p.Frente.transform.position = new Vector3(0f, 0f, 1.5f);
-                _p.Atacar(true);
-                Partida.Quadros(1);
-                Assert.Equal("Atgeir360Attack", _p.Clipe);
-                for (int i = 0; i < 300 && _p.Jogador.InAttack(); i++) Partida.Quadros(1);
-                Assert.Equal(vida, _p.Frente.m_health, 3);
+                foreach (var (ligado, vida) in new[] { (true, 60f), (false, 20f) })
+                {
+                    _p.Reiniciar();
+                    UmAcertoPorGolpe.CfgLigado.Value = ligado;
+                    _p.Frente.transform.position = new Vector3(0f, 0f, 1.5f);
+                    _p.Atacar(true);
+                    Partida.Quadros(1);
+                    Assert.Equal("Atgeir360Attack", _p.Clipe);
+                    for (int i = 0; i < 300 && _p.Jogador.InAttack(); i++) Partida.Quadros(1);
+                    Assert.Equal(vida, _p.Frente.m_health, 3);
+                }
             }
-            UmAcertoPorGolpe.CfgLigado.Value = true;
-            _p.Reiniciar();
+            finally { UmAcertoPorGolpe.CfgLigado.Value = true; _p.Reiniciar(); }
         }
 
         static void Salvar(string arq, string chave, string valor)

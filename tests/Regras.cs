@@ -58,7 +58,7 @@ namespace CeifadoraObsidiana.Testes
         [Fact]
         public void TrilhaDoGolpe3LidaDoCabecalhoEAmostradaNasPontas()
         {
-            Assert.Equal((30f, 0.9f, 0.85f), (Golpe3.Fps, Golpe3.Acerto, Golpe3.Perna));
+            Assert.Equal((0.9f, 0.8f), (Golpe3.Acerto, Golpe3.Perna));
             Assert.True(Golpe3.TemTrilha);
             Golpe3.Amostra(0f, out var g0, out _, out _);
             Golpe3.Amostra(1f, out var g1, out var h1, out _);

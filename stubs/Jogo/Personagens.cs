@@ -50,9 +50,7 @@ public class HitData
 {
     public float m_damage;
     public float m_pushForce;
-    public Vector3 m_point;
     public Vector3 m_dir;
-    public Character m_attacker;
 }
 
 public class Character : MonoBehaviour
@@ -238,7 +236,7 @@ public class Attack
             {
                 m_damage = (m_weapon?.m_shared.m_damage ?? 1f) * m_damageMultiplier,
                 m_pushForce = m_attackForce * m_forceMultiplier,
-                m_point = c.transform.position, m_dir = d.normalized, m_attacker = m_character
+                m_dir = d.normalized
             });
             acertou = true;
         }

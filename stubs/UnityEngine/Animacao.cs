@@ -35,7 +35,7 @@ namespace UnityEngine
         AnimationEvent[] _eventos = new AnimationEvent[0];
         public float length { get; set; } = 1f;
         public bool isLooping { get; set; }
-        public bool humanMotion { get; set; } = true;
+        public bool humanMotion => true;
         /// <summary>Velocidade da raiz (m/s, no espaco do personagem).</summary>
         public Vector3 averageSpeed { get; set; }
         public AnimationEvent[] events
@@ -101,7 +101,7 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        public float normalizedTime, length, speed;
+        public float normalizedTime;
         public int shortNameHash;
         public bool IsName(string nome) => shortNameHash == Animator.StringToHash(nome);
     }
@@ -196,7 +196,7 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int camada) => new AnimatorStateInfo
         {
             normalizedTime = _clipe != null && _clipe.length > 0f ? _t / _clipe.length : 0f,
-            length = _clipe?.length ?? 0f, speed = speed, shortNameHash = StringToHash(_estado)
+            shortNameHash = StringToHash(_estado)
         };
         public AnimatorStateInfo GetNextAnimatorStateInfo(int camada) => default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int camada) =>

@@ -40,7 +40,6 @@ namespace UnityEngine
         public virtual string name { get => _nome; set => _nome = value; }
 
         public int GetInstanceID() => _id;
-        public override string ToString() => name;
 
         static bool Vivo(Object o) => o is object && !o._destruido;
         public static implicit operator bool(Object o) => Vivo(o);
@@ -76,7 +75,6 @@ namespace UnityEngine
         bool _ativo = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string nome)
         {
             name = nome;
@@ -90,8 +88,6 @@ namespace UnityEngine
         public static GameObject Find(string nome) => _todos.FirstOrDefault(g => g.name == nome && g.activeInHierarchy);
 
         public Transform transform => (Transform)_comps[0];
-        public GameObject gameObject => this;
-        public bool activeSelf => _ativo;
         public bool activeInHierarchy => _ativo && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool v)
@@ -128,7 +124,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _comps.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => _comps.FirstOrDefault(t.IsInstanceOfType);
         public T GetComponentInChildren<T>(bool inativos = false) => GetComponentsInChildren<T>(inativos).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool inativos = false)
         {
@@ -156,7 +151,6 @@ namespace UnityEngine
         /// Copia a hierarquia e os componentes; campos publicos e [SerializeField] sao copiados (os
         /// privados comecam do zero) e referencias a objetos de dentro da copia apontam para a copia.
         /// </summary>
-        protected internal override Object Clonar() => Clonar(null);
         internal GameObject Clonar(Transform pai)
         {
             var mapa = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -236,13 +230,12 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         /// <summary>O nome do componente e o do seu GameObject.</summary>
-        public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
+        public override string name => gameObject?.name ?? "";
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool inativos = false) => gameObject.GetComponentInChildren<T>(inativos);
         public T[] GetComponentsInChildren<T>(bool inativos = false) => gameObject.GetComponentsInChildren<T>(inativos);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        protected internal override Object Clonar() => ((GameObject)gameObject.Clonar()).GetComponent(GetType());
     }
 
     public class Behaviour : Component
@@ -267,7 +260,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour Dono;
         internal IEnumerator Rotina;
-        internal bool Fim;
     }
 
     public class MonoBehaviour : Behaviour
@@ -353,7 +345,7 @@ namespace UnityEngine
 
         internal static void Continuar(Coroutine c)
         {
-            if (c.Dono._destruido || !c.Rotina.MoveNext()) { c.Fim = true; return; }
+            if (c.Dono._destruido || !c.Rotina.MoveNext()) return;
             if (c.Rotina.Current is WaitForEndOfFrame) _fimDoQuadro.Add(c);
             else throw new NotSupportedException("Rotina: so WaitForEndOfFrame e suportado.");
         }

@@ -23,7 +23,6 @@ namespace UnityEngine
     {
         Vector3[] _v = new Vector3[0], _n = new Vector3[0];
         Vector2[] _uv = new Vector2[0];
-        Vector4[] _t = new Vector4[0];
         int[] _i = new int[0];
         public IndexFormat indexFormat;
         public Bounds bounds;
@@ -31,7 +30,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])_v.Clone(); set => _v = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])_t.Clone(); set => _t = (Vector4[])value.Clone(); }
         public int[] triangles
         {
             get => (int[])_i.Clone();
@@ -44,7 +42,7 @@ namespace UnityEngine
         }
         public int vertexCount => _v.Length;
 
-        public void Clear() { _v = new Vector3[0]; _n = new Vector3[0]; _uv = new Vector2[0]; _t = new Vector4[0]; _i = new int[0]; bounds = default; }
+        public void Clear() { _v = new Vector3[0]; _n = new Vector3[0]; _uv = new Vector2[0]; _i = new int[0]; bounds = default; }
         public void MarkDynamic() { }
         public void RecalculateBounds()
         {
@@ -53,41 +51,15 @@ namespace UnityEngine
             foreach (var p in _v) b.Encapsulate(p);
             bounds = b;
         }
-        /// <summary>Tangentes por triangulo a partir das posicoes e UVs, ortogonalizadas contra a normal.</summary>
-        public void RecalculateTangents()
-        {
-            var tan = new Vector3[_v.Length]; var bit = new Vector3[_v.Length];
-            for (int k = 0; k + 2 < _i.Length && _uv.Length == _v.Length; k += 3)
-            {
-                int a = _i[k], b = _i[k + 1], c = _i[k + 2];
-                Vector3 e1 = _v[b] - _v[a], e2 = _v[c] - _v[a];
-                float s1 = _uv[b].x - _uv[a].x, s2 = _uv[c].x - _uv[a].x, t1 = _uv[b].y - _uv[a].y, t2 = _uv[c].y - _uv[a].y;
-                float d = s1 * t2 - s2 * t1;
-                if (Math.Abs(d) < 1e-12f) continue;
-                var sd = (e1 * t2 - e2 * t1) / d; var td = (e2 * s1 - e1 * s2) / d;
-                foreach (var i in new[] { a, b, c }) { tan[i] += sd; bit[i] += td; }
-            }
-            _t = new Vector4[_v.Length];
-            for (int i = 0; i < _v.Length; i++)
-            {
-                var n = i < _n.Length ? _n[i] : Vector3.up;
-                var t = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized;
-                _t[i] = new Vector4(t.x, t.y, t.z, Vector3.Dot(Vector3.Cross(n, t), bit[i]) < 0f ? -1f : 1f);
-            }
-        }
+        /// <summary>Nada e desenhado aqui: as tangentes nao tem uso.</summary>
+        public void RecalculateTangents() { }
         protected internal override Object Clonar()
         {
             var m = (Mesh)base.Clonar();
             m._v = (Vector3[])_v.Clone(); m._n = (Vector3[])_n.Clone(); m._uv = (Vector2[])_uv.Clone();
-            m._t = (Vector4[])_t.Clone(); m._i = (int[])_i.Clone();
+            m._i = (int[])_i.Clone();
             return m;
         }
-    }
-
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
     public sealed class MeshFilter : Component
@@ -210,12 +182,10 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color32[] _px;
-        public int width { get; private set; }
-        public int height { get; private set; }
         public Texture2D(int largura, int altura, TextureFormat formato, bool mipmaps, bool linear = false) => Reinitialize(largura, altura);
         public bool Reinitialize(int largura, int altura)
         {
-            width = largura; height = altura; _px = new Color32[largura * altura];
+            _px = new Color32[largura * altura];
             return true;
         }
         public Color32[] GetPixels32() => (Color32[])_px.Clone();

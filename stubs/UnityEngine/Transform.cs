@@ -14,7 +14,7 @@ namespace UnityEngine
         [NonSerialized] public Vector3 localScale = Vector3.one;
 
         public Quaternion localRotation { get => _rotLocal; set => _rotLocal = value.normalized; }
-        public Transform parent { get => _pai; set => SetParent(value, true); }
+        public Transform parent => _pai;
         public void SetParent(Transform p, bool manterPoseDoMundo)
         {
             Vector3 pos = position, esc = lossyScale; Quaternion rot = rotation;

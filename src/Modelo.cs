@@ -268,6 +268,7 @@ namespace CeifadoraObsidiana
                 return null;
             }
 
+            var escondidos = new List<Renderer>();
             foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // The first non-particle mesh material becomes the base for every material built
@@ -275,12 +276,14 @@ namespace CeifadoraObsidiana
                 if (_matBase == null && (r is MeshRenderer || r is SkinnedMeshRenderer) &&
                     r.sharedMaterial != null && !r.sharedMaterial.shader.name.Contains("Particle"))
                     _matBase = r.sharedMaterial;
-                // The prefab's renderers are hidden before the new model is loaded.
+                // The prefab's renderers are hidden before the new model is loaded; if it fails to
+                // load, the ones that were showing are shown again.
+                if (r.enabled) escondidos.Add(r);
                 r.enabled = false;
             }
 
             var vis = Carregar(pasta);
-            if (vis == null) return null;
+            if (vis == null) { foreach (var r in escondidos) r.enabled = true; return null; }
             Estilos = estilos ?? new[] { pasta };
             // Preloading means a style change reads nothing from disk during play.
             foreach (var p in Estilos) Carregar(p);   // pre-carrega os demais estilos (troca na hora)

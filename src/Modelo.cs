@@ -169,8 +169,8 @@ namespace CeifadoraObsidiana
             if (mat.HasProperty("_Cutoff")) mat.SetFloat("_Cutoff", 0f);   // sem furos pela textura
             mat.DisableKeyword("_ALPHATEST_ON");
             // Back culling is enough because the mesh already carries both faces.
-            if (mat.HasProperty("_Cull")) mat.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Back);
-            if (mat.HasProperty("_CullMode")) mat.SetFloat("_CullMode", (float)UnityEngine.Rendering.CullMode.Back);
+            if (mat.HasProperty("_Cull")) mat.SetFloat("_Cull", (float)CullMode.Back);
+            if (mat.HasProperty("_CullMode")) mat.SetFloat("_CullMode", (float)CullMode.Back);
             if (albedo != null && mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", albedo);
             if (normal != null && mat.HasProperty("_BumpMap")) { mat.SetTexture("_BumpMap", normal); mat.EnableKeyword("_NORMALMAP"); }
             if (metal != null && mat.HasProperty("_MetallicGlossMap")) { mat.SetTexture("_MetallicGlossMap", metal); mat.EnableKeyword("_METALLICGLOSSMAP"); }
@@ -254,7 +254,7 @@ namespace CeifadoraObsidiana
         public static string[] Estilos;
 
         public static Transform Modelo, ModeloCostas;
-        static Mesh Malha_; static Mesh Penas_; static Material Mat_; static float PenasRaiz, PenasPonta;
+        static Mesh _malha; static Mesh _penas; static Material _mat; static float _penasRaiz, _penasPonta;
 
         /// <summary>Troca o visual do jogo pelo modelo da pasta. Retorna o transform do modelo (null = mantem a original).</summary>
         public static Transform Trocar(GameObject prefab, string pasta, string[] estilos = null)
@@ -290,7 +290,7 @@ namespace CeifadoraObsidiana
             var mesh = vis.Malha;
             var mat = vis.Mat;
             // Guarda para criar as costas sob demanda.
-            Malha_ = mesh; Mat_ = mat; Penas_ = vis.Penas; PenasRaiz = vis.PenasRaiz; PenasPonta = vis.PenasPonta;
+            _malha = mesh; _mat = mat; _penas = vis.Penas; _penasRaiz = vis.PenasRaiz; _penasPonta = vis.PenasPonta;
             // Preloading the other styles overwrote ComprimentoOriginal, so the chosen style's
             // length is restored.
             ComprimentoOriginal = vis.Comprimento;
@@ -309,10 +309,10 @@ namespace CeifadoraObsidiana
             }
 
             // Rastro no fio: TrailRenderer preso a foice, emitido pelo RastroFio.
-            var particulas = new GameObject("rastro_fio").transform;
-            particulas.SetParent(Modelo, false);
-            particulas.localPosition = new Vector3(0f, 0.86f, 0.45f);
-            var trail = particulas.gameObject.AddComponent<TrailRenderer>();
+            var rastroFio = new GameObject("rastro_fio").transform;
+            rastroFio.SetParent(Modelo, false);
+            rastroFio.localPosition = new Vector3(0f, 0.86f, 0.45f);
+            var trail = rastroFio.gameObject.AddComponent<TrailRenderer>();
             trail.material = trilMat != null ? trilMat : new Material(Shader.Find("Sprites/Default"));
             trail.time = 0.18f;
             trail.minVertexDistance = 0.02f;   // pontos densos = fita continua
@@ -327,7 +327,7 @@ namespace CeifadoraObsidiana
             trail.emitting = false;            // emite manualmente
             trail.shadowCastingMode = ShadowCastingMode.Off;
             trail.receiveShadows = false;
-            particulas.gameObject.AddComponent<RastroFio>();
+            rastroFio.gameObject.AddComponent<RastroFio>();
 
             // Rastro em lamina, entre um ponto da lamina e a ponta.
             var lamina = Modelo.gameObject.AddComponent<RastroLamina>();
@@ -342,11 +342,11 @@ namespace CeifadoraObsidiana
             var numeros = new List<string>();
             // Read only for the diagnostic log lines below.
             for (int i = 0; i < mat.shader.GetPropertyCount(); i++)
-                if (mat.shader.GetPropertyType(i) == UnityEngine.Rendering.ShaderPropertyType.Texture)
+                if (mat.shader.GetPropertyType(i) == ShaderPropertyType.Texture)
                     texturas.Add(mat.shader.GetPropertyName(i));
             for (int i = 0; i < mat.shader.GetPropertyCount(); i++)
-                if (mat.shader.GetPropertyType(i) == UnityEngine.Rendering.ShaderPropertyType.Float
-                    || mat.shader.GetPropertyType(i) == UnityEngine.Rendering.ShaderPropertyType.Range)
+                if (mat.shader.GetPropertyType(i) == ShaderPropertyType.Float
+                    || mat.shader.GetPropertyType(i) == ShaderPropertyType.Range)
                     numeros.Add(mat.shader.GetPropertyName(i) + "=" + mat.GetFloat(mat.shader.GetPropertyName(i)).ToString("0.##"));
             CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Material: " + string.Join(" ", numeros) + " | keywords: " + string.Join(" ", mat.shaderKeywords));
             CeifadoraPlugin.Detalhe(string.Format("[CeifadoraObsidiana] Modelo novo: {0} vertices, {1:0.00} m; shader {2} ({3}).",
@@ -359,26 +359,22 @@ namespace CeifadoraObsidiana
         /// <summary>Adiciona as penas guardadas ao modelo.</summary>
         static void AdicionarPenas(Transform modelo)
         {
-            if (Penas_ == null || modelo == null) return;
-            CriarPenas(modelo, Penas_, Mat_, PenasRaiz, PenasPonta);
+            if (_penas == null || modelo == null) return;
+            CriarPenas(modelo, _penas, _mat, _penasRaiz, _penasPonta);
         }
 
-        /// <summary>
-        /// The parameters shadow the static fields of the same names, and only the parameters are
-        /// used.
-        /// </summary>
-        public static GameObject CriarPenas(Transform modelo, Mesh Penas_, Material Mat_, float PenasRaiz, float PenasPonta)
+        public static GameObject CriarPenas(Transform modelo, Mesh penas, Material mat, float raiz, float ponta)
         {
             // The layer is copied so the feathers render with the same camera layer as the model.
             var p = new GameObject("penas") { layer = modelo.gameObject.layer };
             p.transform.SetParent(modelo, false);
-            p.AddComponent<MeshFilter>().sharedMesh = Penas_;
+            p.AddComponent<MeshFilter>().sharedMesh = penas;
             var r = p.AddComponent<MeshRenderer>();
-            r.sharedMaterial = Mat_;
+            r.sharedMaterial = mat;
             r.shadowCastingMode = ShadowCastingMode.On;
             var m = p.AddComponent<PenasMoles>();
-            m.Raiz = PenasRaiz;
-            m.Ponta = PenasPonta;
+            m.Raiz = raiz;
+            m.Ponta = ponta;
             return p;
         }
 
@@ -386,7 +382,7 @@ namespace CeifadoraObsidiana
         public static void CriarCostas(GameObject prefab, GameObject referencia)
         {
             // Does nothing until Trocar has stored a mesh.
-            if (Malha_ == null) return;
+            if (_malha == null) return;
             var back = prefab.transform.Find("attach_back");
             if (back == null)
             {
@@ -401,7 +397,7 @@ namespace CeifadoraObsidiana
                 if (src != null) { back.localPosition = src.localPosition; back.localRotation = src.localRotation; back.localScale = src.localScale; }
             }
             back.SetSiblingIndex(0);   // attach_back passa a ser o primeiro filho
-            ModeloCostas = CriarModelo(back, Malha_, Mat_);
+            ModeloCostas = CriarModelo(back, _malha, _mat);
             AdicionarPenas(ModeloCostas);
             ModeloCostas.gameObject.AddComponent<EstiloFoice>().Pastas = Estilos;
             CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Foice nas costas criada (referencia: " + referencia.name + ", attach_back da referencia: " + (referencia.transform.Find("attach_back") != null ? "sim" : "nao") + ").");

@@ -17,12 +17,12 @@ namespace CeifadoraObsidiana
         public static ConfigEntry<bool> CfgLaminaSegue;
         public static ConfigEntry<bool> CfgPuxarMao;
         public static ConfigEntry<bool> CfgMaosNaHaste;
-        public static ConfigEntry<bool> CfgLaminaMixamo;
+        public static ConfigEntry<bool> CfgLaminaNoCorte;
         public static ConfigEntry<bool> CfgEsqParado;
         public static ConfigEntry<float> CfgComprimento, CfgPegadaBaixo, CfgPegadaCima, CfgGiro, CfgPalma,
             CfgGiroEspecial, CfgAfastarGiro, CfgAlturaGiro, CfgVaoMaosGiro, CfgCaboGiro,
             CfgPegadaParado, CfgAmplitudeCeifada, CfgGiroCeifada, CfgTorcaoCeifada, CfgCurvarCeifada,
-            CfgGiroLaminaMixamo, CfgGiroCostas, CfgInclinacaoCostas, CfgAfastarCostas, CfgAlturaCostas,
+            CfgGiroLaminaNoCorte, CfgGiroCostas, CfgInclinacaoCostas, CfgAfastarCostas, CfgAlturaCostas,
             CfgParaForaCostas, CfgAfastarParado, CfgTamanhoSuporte, CfgGiroSuporte, CfgPegadaSuporte,
             CfgSuavizarMin, CfgSuavizarVel;
         public static ConfigEntry<string> CfgAjusteEsq, CfgAjusteDir, CfgGiroMaoEsq, CfgGiroMaoDir;
@@ -43,8 +43,8 @@ namespace CeifadoraObsidiana
             CfgDuasMaos = c.Bind("Encaixe", "EncaixarNasDuasMaos", true, "A cada quadro a haste passa pelas duas maos.");
             CfgPuxarMao = c.Bind("Encaixe", "PuxarMaoParaHaste", true, "Durante os golpes, se a animacao soltar uma mao, ela e puxada de volta para a haste.");
             CfgMaosNaHaste = c.Bind("Encaixe", "MaosVaoAteAHaste", true, "No fim de cada quadro as maos vao ate a haste (a foice fica onde esta).");
-            CfgLaminaMixamo = c.Bind("Encaixe", "LaminaAcompanhaOCorte", true, "Em todos os golpes: a lamina gira em volta da haste para ficar no plano do corte, apontando para onde ele vai.");
-            CfgGiroLaminaMixamo = c.Bind("Encaixe", "GiroDaLaminaNoCorte", 0f, "Ajuste extra (graus) da lamina nesses golpes, se ficar virada errado. Ex.: 180.");
+            CfgLaminaNoCorte = c.Bind("Encaixe", "LaminaAcompanhaOCorte", true, "Em todos os golpes: a lamina gira em volta da haste para ficar no plano do corte, apontando para onde ele vai.");
+            CfgGiroLaminaNoCorte = c.Bind("Encaixe", "GiroDaLaminaNoCorte", 0f, "Ajuste extra (graus) da lamina nesses golpes, se ficar virada errado. Ex.: 180.");
             CfgCapa = c.Bind("Encaixe", "CapaSemTremer", true, "Depois de desenhar cada quadro, devolve os ossos do braco e do tronco a pose da animacao. Assim a capa (que tem fisica de pano) sempre ve a mesma pose e nao treme.");
             CfgEsqParado = c.Bind("Encaixe", "MaoEsquerdaNaHasteParado", true, "Parado ou andando: a mao esquerda tambem segura a haste (false = como a atgeir, so a direita).");
             CfgPalma = c.Bind("Encaixe", "PontoDaPalma", 0.6f, "Onde a haste passa na mao direita: 0 = pulso, 1 = nos dos dedos.");

@@ -308,7 +308,7 @@ namespace CeifadoraObsidiana
                 var origem = _hips.position + dono.rotation * (quadril * esc);
                 Segurar(ladoProp, dono.rotation * lamina, origem, false, _pesoProp, AjusteFoice.CfgGiroCeifada.Value);
             }
-            if (AjusteFoice.CfgLaminaMixamo.Value) LaminaNoCorte(dt, atacando); else _temPonta = false;
+            if (AjusteFoice.CfgLaminaNoCorte.Value) LaminaNoCorte(dt, atacando); else _temPonta = false;
             Filtrar(dt, atacando && !especial && !giro && _pesoCeifa <= 0f);
             if (AjusteFoice.CfgMaosNaHaste.Value) Agarrar(atacando && !semMao, semMao);
             Gravar();
@@ -488,7 +488,7 @@ namespace CeifadoraObsidiana
             if (_eixoCorte.sqrMagnitude < 0.5f || _pesoCorte <= 0.01f) return;
             var corte = Vector3.Cross(_eixoCorte, haste);
             if (corte.sqrMagnitude < 1e-4f) return;
-            corte = Quaternion.AngleAxis(AjusteFoice.CfgGiroLaminaMixamo.Value, haste) * corte.normalized;
+            corte = Quaternion.AngleAxis(AjusteFoice.CfgGiroLaminaNoCorte.Value, haste) * corte.normalized;
             var pret = Vector3.ProjectOnPlane(transform.forward, haste);
             if (pret.sqrMagnitude < 1e-4f) return;
             var origem = transform.position;

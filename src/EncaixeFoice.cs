@@ -65,7 +65,7 @@ namespace CeifadoraObsidiana
         public bool TemSuporte;
         bool _noSuporte, _procurou;
         Animator _anim;
-        Transform _r, _l, _rd, _r2, _r3, _ri, _rt, _l1, _l2, _l3, _li, _lt, _ro, _rc, _lo, _lc, _peito;
+        Transform _r, _l, _r1, _r2, _r3, _ri, _rt, _l1, _l2, _l3, _li, _lt, _ro, _rc, _lo, _lc, _peito;
 
         Character _dono;
 
@@ -105,7 +105,7 @@ namespace CeifadoraObsidiana
             if (_anim == null || !_anim.isHuman) return; // sem descritor não há ossos
             Transform B(HumanBodyBones o) => _anim.GetBoneTransform(o);
             _r = B(HumanBodyBones.RightHand); _l = B(HumanBodyBones.LeftHand);
-            _rd = B(HumanBodyBones.RightMiddleProximal); _r2 = B(HumanBodyBones.RightMiddleIntermediate); _r3 = B(HumanBodyBones.RightMiddleDistal);
+            _r1 = B(HumanBodyBones.RightMiddleProximal); _r2 = B(HumanBodyBones.RightMiddleIntermediate); _r3 = B(HumanBodyBones.RightMiddleDistal);
             _ri = B(HumanBodyBones.RightIndexProximal); _rt = B(HumanBodyBones.RightThumbProximal);
             _l1 = B(HumanBodyBones.LeftMiddleProximal); _l2 = B(HumanBodyBones.LeftMiddleIntermediate); _l3 = B(HumanBodyBones.LeftMiddleDistal);
             _li = B(HumanBodyBones.LeftIndexProximal); _lt = B(HumanBodyBones.LeftThumbProximal);
@@ -122,16 +122,16 @@ namespace CeifadoraObsidiana
         Vector3 PalmaDireita()
         {
             // The four points are averaged; a missing index finger reuses the middle proximal.
-            if (_rd == null) return _r.position;
+            if (_r1 == null) return _r.position;
             var p = _r2 != null && _r3 != null
-                ? (_rd.position + _r2.position + _r3.position + (_ri != null ? _ri.position : _rd.position)) * 0.25f
-                : Vector3.Lerp(_r.position, _rd.position, AjusteFoice.CfgPalma.Value);
+                ? (_r1.position + _r2.position + _r3.position + (_ri != null ? _ri.position : _r1.position)) * 0.25f
+                : Vector3.Lerp(_r.position, _r1.position, AjusteFoice.CfgPalma.Value);
             // Ajuste fino, no sistema da própria palma para valer igual com
             // o cabo torcido em qualquer sentido.
             var a = AjusteFoice.Ajuste(AjusteFoice.CfgAjusteDir);
             if (a != Vector3.zero)
             {
-                var dedos = (_rd.position - _r.position).normalized;
+                var dedos = (_r1.position - _r.position).normalized;
                 var costas = _rt != null ? Vector3.ProjectOnPlane(_rt.position - _r.position, dedos).normalized : -_r.right;
                 var lado = Vector3.Cross(costas, dedos).normalized;
                 p += dedos * a.x + costas * a.y + lado * a.z;
@@ -190,8 +190,8 @@ namespace CeifadoraObsidiana
             // the clip passes its end.
             if (_anim != null && atacando)
             {
-                var prx = _anim.IsInTransition(0) ? _anim.GetNextAnimatorStateInfo(0) : _anim.GetCurrentAnimatorStateInfo(0);
-                u = Mathf.Clamp01(prx.normalizedTime);
+                var estado = _anim.IsInTransition(0) ? _anim.GetNextAnimatorStateInfo(0) : _anim.GetCurrentAnimatorStateInfo(0);
+                u = Mathf.Clamp01(estado.normalizedTime);
             }
             // Medir feeds shared Golpes accumulators and the advance, so it runs only for the
             // local player.
@@ -200,26 +200,26 @@ namespace CeifadoraObsidiana
             {
                 if (AjusteFoice.CfgDuasMaos.Value && _pesoAtq > 0.0f && _pesoGiro < 1.0f && _pesoCeifa < 1.0f && _pesoProp < 1.0f)
                 {
-                    var droit = PalmaDireita();
-                    var gauch = PalmaEsquerda();
-                    var hasteLoc = gauch - droit; var d = hasteLoc.magnitude;
+                    var direita = PalmaDireita();
+                    var esquerda = PalmaEsquerda();
+                    var haste = esquerda - direita; var d = haste.magnitude;
                     // Outside 0.05..0.9 apart the two palms are not taken as holding the handle,
                     // and the handle is not realigned.
                     if (d > 0.05f && d < 0.9f)
                     {
-                        hasteLoc /= d; var acima = transform.up;
+                        haste /= d; var acima = transform.up;
                         // The palm-to-palm axis is flipped to point the same way as the blade's
                         // up. The grip is then set CfgPegadaBaixo below whichever palm lies lower
                         // on it.
-                        if (Vector3.Dot(hasteLoc, acima) < 0f) hasteLoc = -hasteLoc;
-                        var baixo = Vector3.Dot(droit, hasteLoc) <= Vector3.Dot(gauch, hasteLoc) ? droit : gauch;
-                        transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.FromToRotation(acima, hasteLoc) * transform.rotation, _pesoAtq);
-                        transform.position = Vector3.Lerp(transform.position, baixo - hasteLoc * AjusteFoice.CfgPegadaBaixo.Value, _pesoAtq);
+                        if (Vector3.Dot(haste, acima) < 0f) haste = -haste;
+                        var baixo = Vector3.Dot(direita, haste) <= Vector3.Dot(esquerda, haste) ? direita : esquerda;
+                        transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.FromToRotation(acima, haste) * transform.rotation, _pesoAtq);
+                        transform.position = Vector3.Lerp(transform.position, baixo - haste * AjusteFoice.CfgPegadaBaixo.Value, _pesoAtq);
                     }
                     else if (AjusteFoice.CfgPuxarMao.Value)
                     {
                         var centro = transform.position + transform.up * (AjusteFoice.CfgPegadaCima.Value - AjusteFoice.CfgVaoMaosGiro.Value);
-                        AjusteFoice.IKBraco(_lo, _lc, _l, centro, gauch, _pesoAtq * (1f - _pesoGiro) * (1f - _pesoCeifa));
+                        AjusteFoice.IKBraco(_lo, _lc, _l, centro, esquerda, _pesoAtq * (1f - _pesoGiro) * (1f - _pesoCeifa));
                     }
                 }
             }
@@ -250,7 +250,7 @@ namespace CeifadoraObsidiana
                     float w = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 0.8f, u));
                     if (w > 0f)
                     {
-                        var frenteLanca = _frenteAvanco.sqrMagnitude > 0.5f ? _frenteAvanco : (Vector3)_dono.transform.forward;
+                        var frenteLanca = _frenteAvanco.sqrMagnitude > 0.5f ? _frenteAvanco : _dono.transform.forward;
                         var pezinho = (frenteLanca * 0.85f - up * 0.5f).normalized;
                         frente = Vector3.Slerp(frente, pezinho, w);
                         eixo = Vector3.Slerp(eixo, -up, w);
@@ -266,8 +266,8 @@ namespace CeifadoraObsidiana
             }
             if (_pesoCeifa > 0f && _peito != null && _anim != null)
             {
-                var prx = _anim.IsInTransition(0) ? _anim.GetNextAnimatorStateInfo(0) : _anim.GetCurrentAnimatorStateInfo(0);
-                float uCeifa = Mathf.Clamp01(prx.normalizedTime);
+                var estado = _anim.IsInTransition(0) ? _anim.GetNextAnimatorStateInfo(0) : _anim.GetCurrentAnimatorStateInfo(0);
+                float uCeifa = Mathf.Clamp01(estado.normalizedTime);
                 if (!_ceifando) { _ceifando = true; _u = 0f; }
                 // O tempo só anda: voltar no ciclo fazia o mesmo passo
                 // ser percorrido duas vezes.
@@ -300,8 +300,8 @@ namespace CeifadoraObsidiana
                 {
                     // Leg length is thigh plus shin. For example, 0.9 against a Golpe3.Perna of
                     // 0.8 scales the path by 1.125. Perna is floored at 0.1.
-                    float deOsso = (_ul.position - _ll.position).magnitude + (_ll.position - _ft.position).magnitude;
-                    esc = deOsso / Mathf.Max(0.1f, Golpe3.Perna);
+                    float perna = (_ul.position - _ll.position).magnitude + (_ll.position - _ft.position).magnitude;
+                    esc = perna / Mathf.Max(0.1f, Golpe3.Perna);
                 }
                 Golpe3.Amostra(u, out var quadril, out var haste, out var lamina);
                 var ladoProp = dono.rotation * haste;
@@ -489,10 +489,10 @@ namespace CeifadoraObsidiana
             var corte = Vector3.Cross(_eixoCorte, haste);
             if (corte.sqrMagnitude < 1e-4f) return;
             corte = Quaternion.AngleAxis(AjusteFoice.CfgGiroLaminaNoCorte.Value, haste) * corte.normalized;
-            var pret = Vector3.ProjectOnPlane(transform.forward, haste);
-            if (pret.sqrMagnitude < 1e-4f) return;
+            var frente = Vector3.ProjectOnPlane(transform.forward, haste);
+            if (frente.sqrMagnitude < 1e-4f) return;
             var origem = transform.position;
-            var delta = Quaternion.FromToRotation(pret.normalized, corte);
+            var delta = Quaternion.FromToRotation(frente.normalized, corte);
             transform.rotation = Quaternion.Slerp(Quaternion.identity, delta, _pesoCorte) * transform.rotation;
             transform.position = origem;
         }
@@ -519,8 +519,8 @@ namespace CeifadoraObsidiana
             // Distribui por toda a coluna: torcer num osso só reclinava o peito.
             int n = (_spine != null ? 1 : 0) + (_chest != null ? 1 : 0) + (_peito != null && _peito != _chest && _peito != _spine ? 1 : 0);
             if (n == 0) return;
-            var torse = Vector3.Cross(up, Quaternion.AngleAxis(_yawSuave, up) * radial.normalized);
-            var r = Quaternion.AngleAxis(_leanSuave / n, torse) * Quaternion.AngleAxis(_yawSuave / n, up);
+            var eixoTronco = Vector3.Cross(up, Quaternion.AngleAxis(_yawSuave, up) * radial.normalized);
+            var r = Quaternion.AngleAxis(_leanSuave / n, eixoTronco) * Quaternion.AngleAxis(_yawSuave / n, up);
             if (_spine != null) _spine.rotation = r * _spine.rotation;
             if (_chest != null) _chest.rotation = r * _chest.rotation;
             if (_peito != null && _peito != _chest && _peito != _spine) _peito.rotation = r * _peito.rotation;
@@ -556,7 +556,7 @@ namespace CeifadoraObsidiana
             // where it was placed.
             Vector3 pos = transform.position;
             Quaternion rot = transform.rotation;
-            GirarMao(_r, _rd, _rt, AjusteFoice.Graus(AjusteFoice.CfgGiroMaoDir));
+            GirarMao(_r, _r1, _rt, AjusteFoice.Graus(AjusteFoice.CfgGiroMaoDir));
             if (!soDireita) GirarMao(_l, _l1, _lt, AjusteFoice.Graus(AjusteFoice.CfgGiroMaoEsq));
             // Ponto da haste mais próximo da palma, dentro do trecho do cabo.
             float comp = AjusteFoice.CfgComprimento.Value;
@@ -567,17 +567,17 @@ namespace CeifadoraObsidiana
                 float k = Mathf.Clamp(Vector3.Dot(palma - pos, rot * Vector3.up), 0.05f, comp * 0.7f);
                 return pos + rot * Vector3.up * k;
             }
-            var alvoRarm = Ponto(PalmaDireita());
-            AjusteFoice.IKBraco(_ro, _rc, _r, alvoRarm, PalmaDireita(), 1f);
+            var alvoDir = Ponto(PalmaDireita());
+            AjusteFoice.IKBraco(_ro, _rc, _r, alvoDir, PalmaDireita(), 1f);
             if (soDireita) { transform.SetPositionAndRotation(pos, rot); return; }
             var pEsq = PalmaEsquerda();
-            var alvoL = Ponto(pEsq);
-            float desloq = (alvoL - pEsq).magnitude; // quanto o IK mexe na palma
+            var alvoEsq = Ponto(pEsq);
+            float desloq = (alvoEsq - pEsq).magnitude; // quanto o IK mexe na palma
             // The left hand holds fully up to a palm shift of 0.4 and lets go at 0.6 when
             // attacking or with CfgEsqParado. Otherwise it holds fully up to 0.2 and lets go at
             // 0.3.
             float p = atacando || AjusteFoice.CfgEsqParado.Value ? Mathf.Clamp01((0.6f - desloq) / 0.2f) : Mathf.Clamp01((0.3f - desloq) / 0.1f);
-            AjusteFoice.IKBraco(_lo, _lc, _l, alvoL, pEsq, p);
+            AjusteFoice.IKBraco(_lo, _lc, _l, alvoEsq, pEsq, p);
             transform.SetPositionAndRotation(pos, rot);
         }
 
@@ -594,7 +594,7 @@ namespace CeifadoraObsidiana
             var lado = dono.right;
             // Eixo do tronco: pescoço (ou cabeça) menos a coluna, ou o peito
             // sem coluna.
-            Transform cabeca = _pescoco != null ? _pescoco : _cabeca != null ? _cabeca : null;
+            Transform cabeca = _pescoco != null ? _pescoco : _cabeca;
             Transform baseHaste = _spine != null && _spine != _peito ? _spine : null;
             if (cabeca != null && baseHaste != null && (cabeca.position - baseHaste.position).sqrMagnitude > 1e-4f)
             {

@@ -24,12 +24,12 @@ namespace CeifadoraObsidiana
         public static float Fps = 30f;   // taxa da trilha
         public static float Acerto = 0.85f;  // instante do impacto, em segundos
         public static float Perna = 0.85f;   // valor 'perna' lido da trilha
-        private static readonly List<Vector3> _g = new List<Vector3>();
-        private static readonly List<Vector3> _h = new List<Vector3>();
-        private static readonly List<Vector3> _l = new List<Vector3>();
+        private static readonly List<Vector3> _posicoes = new List<Vector3>();
+        private static readonly List<Vector3> _hastes = new List<Vector3>();
+        private static readonly List<Vector3> _laminas = new List<Vector3>();
 
         public static bool Nossa => Clipe != null && Clipe.name == NomeClipe;
-        public static bool TemTrilha => _g.Count > 1 && Nossa;
+        public static bool TemTrilha => _posicoes.Count > 1 && Nossa;
 
         // Escolha do clipe: um nome na config escolhe esse clipe; em 'auto' (ou se nao achar) prefere
         // 'Golpe_Mixamo_360', depois qualquer outro que nao seja o proprio e por fim 'Ceifadora_Golpe3'.
@@ -45,10 +45,10 @@ namespace CeifadoraObsidiana
                     return;
                 }
 
-                var b = AssetBundle.LoadFromFile(arq);
-                if (b == null) { Jotunn.Logger.LogWarning("[CeifadoraObsidiana] Golpe 3 proprio: nao consegui abrir o pacote."); return; }
+                var pacote = AssetBundle.LoadFromFile(arq);
+                if (pacote == null) { Jotunn.Logger.LogWarning("[CeifadoraObsidiana] Golpe 3 proprio: nao consegui abrir o pacote."); return; }
 
-                var clipes = b.LoadAllAssets<AnimationClip>().Where(c => !c.name.StartsWith("__")).ToArray();   // clipes com '__' no inicio ficam de fora
+                var clipes = pacote.LoadAllAssets<AnimationClip>().Where(c => !c.name.StartsWith("__")).ToArray();   // clipes com '__' no inicio ficam de fora
                 // A later clip with the same name replaces the earlier entry.
                 foreach (var c in clipes) Bundle[c.name] = c;
                 CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Golpe 3: animacoes no pacote: " + string.Join(", ", clipes.Select(c => c.name + " (" + c.length.ToString("0.00") + "s)")));
@@ -63,10 +63,10 @@ namespace CeifadoraObsidiana
                              ?? clipes.FirstOrDefault(c => c.name == NomeClipe);
 
                 var arqLocal = Path.Combine(Path.Combine(pastaPlugin, "modelo"), "golpe3_trilha.txt");
-                // Without this file _g stays empty and TemTrilha stays false.
+                // Without this file _posicoes stays empty and TemTrilha stays false.
                 if (File.Exists(arqLocal)) LerTrilha(arqLocal);
 
-                CeifadoraPlugin.Detalhe($"[CeifadoraObsidiana] Golpe 3 proprio: clipe {(Clipe ? Clipe.name + " " + Clipe.length.ToString("0.00") + "s, humano " + Clipe.humanMotion : "NAO achado")}, trilha {_g.Count} quadros, acerto {Acerto:0.00}s.");
+                CeifadoraPlugin.Detalhe($"[CeifadoraObsidiana] Golpe 3 proprio: clipe {(Clipe ? Clipe.name + " " + Clipe.length.ToString("0.00") + "s, humano " + Clipe.humanMotion : "NAO achado")}, trilha {_posicoes.Count} quadros, acerto {Acerto:0.00}s.");
             }
             catch (Exception e)
             {
@@ -98,23 +98,23 @@ namespace CeifadoraObsidiana
                     // are skipped.
                     var v = ln.Split(' ').Select(x => float.Parse(x, ci)).ToArray();
                     // Lines with fewer than nine values are dropped, and extra values are ignored.
-                    if (v.Length >= 9) { _g.Add(new Vector3(v[0], v[1], v[2])); _h.Add(new Vector3(v[3], v[4], v[5])); _l.Add(new Vector3(v[6], v[7], v[8])); }
+                    if (v.Length >= 9) { _posicoes.Add(new Vector3(v[0], v[1], v[2])); _hastes.Add(new Vector3(v[3], v[4], v[5])); _laminas.Add(new Vector3(v[6], v[7], v[8])); }
                 }
             }
         }
 
         // Pose da trilha no instante u (0..1): interpola entre quadros vizinhos.
-        public static void Amostra(float u, out Vector3 g, out Vector3 h, out Vector3 l)
+        public static void Amostra(float u, out Vector3 pos, out Vector3 haste, out Vector3 lamina)
         {
             // Needs at least two frames (TemTrilha). With 5 frames and u = 0.6, f = 2.4, i = 2 and
             // w = 0.4. u = 1 gives i = 3 and w = 1, the last frame.
-            float f = Mathf.Clamp01(u) * (_g.Count - 1);
-            int i = Mathf.Min(_g.Count - 2, Mathf.FloorToInt(f));
+            float f = Mathf.Clamp01(u) * (_posicoes.Count - 1);
+            int i = Mathf.Min(_posicoes.Count - 2, Mathf.FloorToInt(f));
             float w = f - i;
-            g = Vector3.Lerp(_g[i], _g[i + 1], w);
+            pos = Vector3.Lerp(_posicoes[i], _posicoes[i + 1], w);
             // The two direction vectors are renormalized after blending.
-            h = Vector3.Slerp(_h[i], _h[i + 1], w).normalized;
-            l = Vector3.Slerp(_l[i], _l[i + 1], w).normalized;
+            haste = Vector3.Slerp(_hastes[i], _hastes[i + 1], w).normalized;
+            lamina = Vector3.Slerp(_laminas[i], _laminas[i + 1], w).normalized;
         }
 
         // Copia os eventos do clipe de origem para um clipe de duracao diferente, remapeando os instantes
@@ -129,19 +129,19 @@ namespace CeifadoraObsidiana
             // A zero length would make the proportional map divide by zero.
             if (!orig || !novo || orig.length <= 0f) return;
             Func<AnimationEvent, bool> ehHit = e => e.functionName == "Hit" || e.functionName == "OnAttackTrigger";
-            float hv = orig.events.Where(ehHit).Select(e => e.time).DefaultIfEmpty(-1f).First();   // primeiro impacto no origem (-1 se nao tem)
+            float impacto = orig.events.Where(ehHit).Select(e => e.time).DefaultIfEmpty(-1f).First();   // primeiro impacto no origem (-1 se nao tem)
             // The strike time is chosen in this order: the acerto argument, then a positive config
             // value, then the trail's Acerto for the own clip. Otherwise it is 55% of the new
             // length.
-            float b = acerto > 0f ? acerto : (CfgAcerto != null && CfgAcerto.Value > 0f ? CfgAcerto.Value : Nossa ? Acerto : novo.length * 0.55f);
+            float pedido = acerto > 0f ? acerto : (CfgAcerto != null && CfgAcerto.Value > 0f ? CfgAcerto.Value : Nossa ? Acerto : novo.length * 0.55f);
             // Capped at 95% of the new length so some time remains after the strike.
-            float hw = Mathf.Min(b, novo.length * 0.95f);
+            float corte = Mathf.Min(pedido, novo.length * 0.95f);
             // The hit must lie strictly inside the origin clip, so neither divisor below is zero.
-            bool usa = hv > 0f && hv < orig.length;
-            // With orig 2.0 s, hv 0.8, novo 3.0 s and hw 1.5, t = 0.4 maps to 0.75. t = 1.4 maps
+            bool usa = impacto > 0f && impacto < orig.length;
+            // With orig 2.0 s, impacto 0.8, novo 3.0 s and corte 1.5, t = 0.4 maps to 0.75. t = 1.4 maps
             // to 1.5 + 0.6 × 1.5 / 1.2 = 2.25.
             Func<float, float> map = t => usa
-                ? (t <= hv ? t * hw / hv : hw + (t - hv) * (novo.length - hw) / (orig.length - hv))   // antes do impacto ate o corte, depois dele no que resta
+                ? (t <= impacto ? t * corte / impacto : corte + (t - impacto) * (novo.length - corte) / (orig.length - impacto))   // antes do impacto ate o corte, depois dele no que resta
                 : t * novo.length / orig.length;                                                       // sem impacto: escala proporcional
             // Fresh event objects are built, so the edits below do not change the origin clip's
             // events.
@@ -157,20 +157,20 @@ namespace CeifadoraObsidiana
                 int primeiro = lista.FindIndex(e => ehHit(e));
                 if (primeiro >= 0)
                 {
-                    lista[primeiro].time = hw;
+                    lista[primeiro].time = corte;
                     lista = lista.Where((e, i) => !ehHit(e) || i == primeiro).ToList();   // so o primeiro impacto fica
                 }
                 foreach (var e in lista)
                 {   // a trilha abre pouco antes do corte e fecha logo depois
-                    if (e.functionName == "TrailOn") e.time = Mathf.Max(0f, hw - 0.2f);
-                    if (e.functionName == "TrailOff") e.time = Mathf.Min(novo.length, hw + 0.12f);
+                    if (e.functionName == "TrailOn") e.time = Mathf.Max(0f, corte - 0.2f);
+                    if (e.functionName == "TrailOff") e.time = Mathf.Min(novo.length, corte + 0.12f);
                 }
                 // Times were moved above, so the events are sorted again.
                 novo.events = lista.OrderBy(e => e.time).ToArray();
                 // o fim do ataque nunca antes do corte nem antes de 85% do clipe
                 var eventos = novo.events;
-                // With hw 1.5 and length 3.0, fim = max(1.55, 2.55) = 2.55.
-                float fim = Mathf.Max(hw + 0.05f, novo.length * 0.85f);
+                // With corte 1.5 and length 3.0, fim = max(1.55, 2.55) = 2.55.
+                float fim = Mathf.Max(corte + 0.05f, novo.length * 0.85f);
                 for (int i = 0; i < eventos.Length; i++)
                     if (eventos[i].functionName == "Chain" || eventos[i].functionName == "AttackDone" || eventos[i].functionName == "Stop")
                         eventos[i].time = Mathf.Max(eventos[i].time, fim);

@@ -309,8 +309,6 @@ namespace CeifadoraObsidiana
             }
 
             // config mudou: fora de um ataque, devolve os controllers originais para remontar
-            bool remonta;
-            bool trocado;
             // The rebuild waits until the player is out of an attack, because swapping the
             // controller mid-swing would change the clips under the running attack. Originals are
             // restored and both caches emptied, so the code below builds again from the game's own
@@ -339,9 +337,9 @@ namespace CeifadoraObsidiana
                 CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Clipes do personagem: " + string.Join(", ", nomes));
             }
 
-            remonta = ComFoice(p) && (Modo4 || (CfgTrocarUltimo.Value && (Proprio || !string.IsNullOrEmpty(ClipeAlvo))));
+            bool remonta = ComFoice(p) && (Modo4 || (CfgTrocarUltimo.Value && (Proprio || !string.IsNullOrEmpty(ClipeAlvo))));
             // An entry in _originais means this animator currently runs an override.
-            trocado = _originais.ContainsKey(animator);
+            bool trocado = _originais.ContainsKey(animator);
             if (remonta && !trocado)
             {
                 var orig = animator.runtimeAnimatorController;
@@ -412,7 +410,7 @@ namespace CeifadoraObsidiana
             var acertos = Pares(CfgAcertos4.Value);
             var overrides = new List<KeyValuePair<AnimationClip, AnimationClip>>();
             ovr.GetOverrides(overrides);
-            var dize = new List<string>();
+            var trocas = new List<string>();
             for (int i = 0; i < overrides.Count; i++)
             {
                 if (!mapa.TryGetValue(overrides[i].Key.name, out var nomeNovo))
@@ -443,16 +441,16 @@ namespace CeifadoraObsidiana
 
                 if (novo == null)
                 {
-                    dize.Add($"{overrides[i].Key.name} -> ({nomeNovo} nao achado)");
+                    trocas.Add($"{overrides[i].Key.name} -> ({nomeNovo} nao achado)");
                     continue;
                 }
 
                 overrides[i] = new KeyValuePair<AnimationClip, AnimationClip>(overrides[i].Key, novo);
-                dize.Add($"{overrides[i].Key.name} -> {novo.name} {novo.length:0.00}s");
+                trocas.Add($"{overrides[i].Key.name} -> {novo.name} {novo.length:0.00}s");
             }
 
             ovr.ApplyOverrides(overrides);
-            CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Combo4: " + string.Join("; ", dize));
+            CeifadoraPlugin.Detalhe("[CeifadoraObsidiana] Combo4: " + string.Join("; ", trocas));
         }
 
         // Trocar o controller zera os parametros do Animator;
@@ -506,7 +504,7 @@ namespace CeifadoraObsidiana
                 return 0f;
             }
 
-            if ((Avanco ? EspelharAvanco : CfgEspelhar.Value) == false)
+            if (!(Avanco ? EspelharAvanco : CfgEspelhar.Value))
             {
                 return 0f;
             }
@@ -586,11 +584,10 @@ namespace CeifadoraObsidiana
             }
 
             var anim = Golpes.AnimatorDe(p);
-            float final = Golpes.Mult(p);
             if (anim != null)
             {
                 // The speed is set at once so the first frames of the swing already run at it.
-                anim.speed = final;
+                anim.speed = Golpes.Mult(p);
             }
         }
     }
@@ -677,15 +674,15 @@ namespace CeifadoraObsidiana
                 }
 
                 __state = new Vector3(__instance.m_attackAngle, __instance.m_attackRange, __instance.m_damageMultiplier);
-                var pl = Traverse.Create(__instance).Field("m_forceMultiplier");
+                var empurrao = Traverse.Create(__instance).Field("m_forceMultiplier");
                 // The knockback field is touched only if it exists on this game version of Attack.
-                if (!sec && nivelM == 2 && pl.FieldExists())
+                if (!sec && nivelM == 2 && empurrao.FieldExists())
                 {
-                    _forca = pl.GetValue<float>();
+                    _forca = empurrao.GetValue<float>();
                     // Knockback is clamped so it is never negative. With a base of 1 and
                     // Empurrao3oGolpe 0.2, the 3rd hit pushes with 0.2, so the 4th hit still
                     // reaches the enemy.
-                    pl.SetValue(_forca * Mathf.Max(0f, Golpes.CfgEmpurrao3.Value));
+                    empurrao.SetValue(_forca * Mathf.Max(0f, Golpes.CfgEmpurrao3.Value));
                 }
 
                 __instance.m_attackAngle = 360f;
@@ -705,7 +702,7 @@ namespace CeifadoraObsidiana
                 return;
             }
 
-            if (!(h is Player) || !Golpes.GiroAtivo)
+            if (!Golpes.GiroAtivo)
             {
                 return;
             }

@@ -79,7 +79,7 @@ namespace CeifadoraObsidiana
         /// <summary>Caixa, em coordenadas do attach, do que o ATTACH da foice alcanca. O que se chama foice_modelo fica de fora. Nada alcanca: nada.</summary>
         private static bool Caixa(Transform attach, out Bounds caixa)
         {
-            bool a = false; caixa = new Bounds();
+            bool achou = false; caixa = new Bounds();
             foreach (MeshFilter m in attach.GetComponentsInChildren<MeshFilter>(true))
             {
                 // Meshes without data, and the one named exactly foice_modelo, do not count toward
@@ -95,10 +95,10 @@ namespace CeifadoraObsidiana
                     Vector3 q = md.MultiplyPoint3x4(p);
                     // The first corner seeds the box. Growing a default Bounds would also pull in
                     // the origin.
-                    if (!a) { caixa = new Bounds(q, Vector3.zero); a = true; } else caixa.Encapsulate(q);
+                    if (!achou) { caixa = new Bounds(q, Vector3.zero); achou = true; } else caixa.Encapsulate(q);
                 }
             }
-            return a;
+            return achou;
         }
 
         private static bool BaseDe(GameObject arma, out Quaternion q)

@@ -64,31 +64,31 @@ namespace CeifadoraObsidiana
     [HarmonyPatch]
     internal static class Estilo_NoSuporte
     {
-        private static int _iv = -1;
-        private static readonly FieldInfo _vis = AccessTools.Field(typeof(ItemStand), "m_visualItem");
-        private static MethodBase _m;
+        private static int _indice = -1;
+        private static readonly FieldInfo _visual = AccessTools.Field(typeof(ItemStand), "m_visualItem");
+        private static MethodBase _metodo;
 
         /// <summary>
-        /// Returning false makes Harmony skip this patch, so Postfix only runs with a valid _iv and
-        /// _vis.
+        /// Returning false makes Harmony skip this patch, so Postfix only runs with a valid _indice and
+        /// _visual.
         /// </summary>
         private static bool Prepare()
         {
-            _m = AccessTools.GetDeclaredMethods(typeof(ItemStand))
+            _metodo = AccessTools.GetDeclaredMethods(typeof(ItemStand))
                 .FirstOrDefault(m => m.Name == "SetVisualItem");
-            _iv = _m != null ? Estilos.Indice(_m, "variant") : -1;
-            if (_iv < 0 || _vis == null)
+            _indice = _metodo != null ? Estilos.Indice(_metodo, "variant") : -1;
+            if (_indice < 0 || _visual == null)
             {
                 Jotunn.Logger.LogWarning("[CeifadoraObsidiana] Estilos: ItemStand.SetVisualItem nao encontrado; estilo no suporte desligado.");
             }
-            return _iv >= 0 && _vis != null;
+            return _indice >= 0 && _visual != null;
         }
 
-        private static MethodBase TargetMethod() => _m;
+        private static MethodBase TargetMethod() => _metodo;
 
         private static void Postfix(ItemStand __instance, object[] __args)
         {
-            if (__args[_iv] is int variant) Estilos.Aplicar(_vis.GetValue(__instance) as UnityEngine.GameObject, variant);
+            if (__args[_indice] is int variant) Estilos.Aplicar(_visual.GetValue(__instance) as UnityEngine.GameObject, variant);
         }
     }
 }

@@ -453,7 +453,7 @@ namespace CeifadoraObsidiana
             _v = new Vector3[_base.Length];
             _w = new float[_base.Length];
             // Centro de balanco = media ponderada pelos pesos dos vertices.
-            float W = 0f;
+            float somaPesos = 0f;
             Vector3 c = Vector3.zero;
             for (int i = 0; i < _base.Length; i++)
             {
@@ -463,10 +463,10 @@ namespace CeifadoraObsidiana
                 float t = Mathf.Clamp01((Raiz - _base[i].y) / Mathf.Max(0.01f, Raiz - Ponta));
                 _w[i] = Mathf.Pow(t, 1.4f);
                 c += _base[i] * _w[i];
-                W += _w[i];
+                somaPesos += _w[i];
             }
             // With every weight at 0, the centre falls back to the local origin.
-            _centro = W > 0 ? c / W : Vector3.zero;
+            _centro = somaPesos > 0 ? c / somaPesos : Vector3.zero;
         }
 
         void OnDestroy()

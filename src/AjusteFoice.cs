@@ -150,7 +150,7 @@ namespace CeifadoraObsidiana
             }
             BaseDe(arma, out e.Base);
             // Casal da foice do jogo: a prefab, nao o que esta na mao.
-            GameObject orig = Jotunn.Managers.PrefabManager.Instance.GetPrefab("Scythe");
+            GameObject orig = Jotunn.Managers.PrefabManager.Instance.GetPrefab(CeifadoraPlugin.FoiceDoJogo);
             // If the game's Scythe prefab is not found, BaseDe gets null and TemSuporte ends up
             // false.
             e.TemSuporte = BaseDe(orig, out e.BaseSuporte);

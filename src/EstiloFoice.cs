@@ -36,7 +36,7 @@ namespace CeifadoraObsidiana
             var encaixe = GetComponent<EncaixeFoice>();
             if (encaixe != null) { encaixe.Comprimento0 = v.Comprimento; encaixe.Aplicar(); }
             var lamina = GetComponent<RastroLamina>();
-            if (lamina != null) { lamina.Ponta = v.Ponta; lamina.Base = Vector3.Lerp(v.Topo, v.Ponta, 0.6f); }
+            if (lamina != null) lamina.Entre(v.Topo, v.Ponta);
         }
 
         private void Update()

@@ -330,10 +330,7 @@ namespace CeifadoraObsidiana
             rastroFio.gameObject.AddComponent<RastroFio>();
 
             // Rastro em lamina, entre um ponto da lamina e a ponta.
-            var lamina = Modelo.gameObject.AddComponent<RastroLamina>();
-            lamina.Ponta = ponta;
-            // The base sits 60% of the way from Topo to Ponta.
-            lamina.Base = Vector3.Lerp(topo, ponta, 0.6f);
+            Modelo.gameObject.AddComponent<RastroLamina>().Entre(topo, ponta);
 
             RastroMachado.Criar(Modelo, topo, ponta);
 

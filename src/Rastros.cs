@@ -34,6 +34,13 @@ namespace CeifadoraObsidiana
         public Vector3 Base;
         public Vector3 Ponta;
 
+        /// <summary>A fita vai da ponta ate a Base, a 60% do caminho do topo a ponta.</summary>
+        public void Entre(Vector3 topo, Vector3 ponta)
+        {
+            Ponta = ponta;
+            Base = Vector3.Lerp(topo, ponta, 0.6f);
+        }
+
         // Quadros guardados na fita.
         private const int Max = 12;
         private readonly List<Vector3> _bases = new List<Vector3>();
